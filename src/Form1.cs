@@ -639,6 +639,7 @@ namespace _11090306
         private ToolStripStatusLabel StatStrpAM2FLVersion;
         private bool RetryBootload = false;
         private tSystemStates PreviousState;
+        private BindingSource Bnd_Form;
 
         tBootloadFlags BootloadFlag;
         #region Default Procedures
@@ -797,6 +798,8 @@ namespace _11090306
             {
                 handler(this, new PropertyChangedEventArgs(propertyName));
             }
+            if (Bnd_Form != null)
+                Bnd_Form.ResetBindings(false);  //Mono refreshes bound controls on PropertyChanged only while editing
         }
 
         void SystemHandler(object sender, EventArgs e)
@@ -1180,7 +1183,7 @@ namespace _11090306
         }   //InitSystem()
         private void InitBinding()
         {
-            BindingSource Bnd_Form = new BindingSource();
+            Bnd_Form = new BindingSource();
 
             Bnd_Form.DataSource = typeof(Form1);
             Bnd_Form.Add(this);
