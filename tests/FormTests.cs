@@ -115,7 +115,7 @@ namespace _11090306.Tests
             // the image: 0x1D000000-0x1D0001FF and 0x1D000400-0x1D00047F, each byte the low byte of its address
             Assert.Equal(640, Airmove2Machine.Flash.Count);
             Assert.All(Airmove2Machine.Flash, Cell => Assert.Equal((byte)Cell.Key, Cell.Value));
-            Assert.False(Airmove2Machine.Flash.Keys.Any(Address => Address >= 0x1D000200 && Address < 0x1D000400));
+            Assert.DoesNotContain(Airmove2Machine.Flash.Keys, Address => Address >= 0x1D000200 && Address < 0x1D000400);
         }
 
         [Fact]
