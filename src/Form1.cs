@@ -22,6 +22,12 @@ namespace _11090306
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                TmrSystem.Dispose();
+                if (Device != null)
+                    Device.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -1114,16 +1120,19 @@ namespace _11090306
         }
         private void DeviceDataReceived(byte[] Buff)
         {
-            byte[] Work = BuildRxFrame(Buff, Buff.Length);
-            if (RxFrameValid)
+            ThreadSafe(() =>
             {
-                RxFrameValid = false;
-                HandleResponse(Work);
-            }
-            else
-            {
-                HandleNoResponse();
-            }
+                byte[] Work = BuildRxFrame(Buff, Buff.Length);
+                if (RxFrameValid)
+                {
+                    RxFrameValid = false;
+                    HandleResponse(Work);
+                }
+                else
+                {
+                    HandleNoResponse();
+                }
+            });
         }   //DeviceDataReceived()
 
         private void ThreadSafe(MethodInvoker method)
@@ -1151,6 +1160,7 @@ namespace _11090306
         {
             FrmAbout = new AboutForm.FormAbout(Text, VERSION, AUTHOR, AboutForm.FormAbout.Companies.Delta, false, DESCRIPTION + NewFirmwareVersion.ToString() + ".");
             FrmAbout.ShowDialog();
+            FrmAbout.Dispose();
         }   //MnStrpHelpAbout_Click()
         #endregion
 

@@ -24,9 +24,12 @@ namespace _11090306.Tests
         [Fact]
         public void ConnectReadsBothVersionsAndShowsThem()
         {
+            bool ChangedOffUiThread = false;
             using (Form1 Form = FormRunner.Start())
             {
+                Form.PropertyChanged += (sender, e) => ChangedOffUiThread |= Form.InvokeRequired;   //answers arrive on the receive thread
                 FormRunner.Connect(Form);
+                Assert.False(ChangedOffUiThread);
                 Assert.Equal(Airmove2Machine.FirmwareVersion, Form.CurrentFirmwareVersion);
                 Assert.Equal(Airmove2Machine.BootloaderVersion, Form.BootLoaderVersion);
                 Assert.Equal(Airmove2Machine.FirmwareVersion.ToString(), FormRunner.Find<TextBox>(Form, "edtCurrentFirmwareVersion").Text);

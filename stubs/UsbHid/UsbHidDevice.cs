@@ -1,8 +1,9 @@
 // Stand-in for UsbHidDevice of the UsbHid library (a Windows-only hid.dll/SetupAPI wrapper that no registry serves
 // and that cannot run here). It reaches no USB device: its other end is the stand-in machine in Airmove2Machine.cs.
-// Connect events and answers are posted to the SynchronizationContext that created the device, after the call
-// returns, as the library's USB reader hands them over.
+// Connect events and answers are raised on the device's own receive thread, after the call returns, as the
+// library's USB reader raises them. None is raised once the device is disposed.
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using UsbHid.USB.Classes.Messaging;
 
@@ -12,8 +13,9 @@ namespace UsbHid
     {
         private readonly int VendorId;
         private readonly int ProductId;
-        private readonly SynchronizationContext Context;
+        private readonly BlockingCollection<Action> Received = new BlockingCollection<Action>();
         private bool Connected = false;
+        private volatile bool Disposed = false;
 
         public event Action OnConnected;
         public event Action OnDisConnected;
@@ -23,15 +25,22 @@ namespace UsbHid
         {
             VendorId = vendorId;
             ProductId = productId;
-            Context = SynchronizationContext.Current ?? new SynchronizationContext();
+            new Thread(Receive) { IsBackground = true, Name = "UsbHid receive" }.Start();
         }   //UsbHidDevice()
+
+        private void Receive()
+        {
+            foreach (Action Raise in Received.GetConsumingEnumerable())
+                if (!Disposed)
+                    Raise();
+        }   //Receive()
 
         public void Connect()
         {
             if (Connected || !Airmove2Machine.PluggedIn || VendorId != Airmove2Machine.VENDOR_ID || ProductId != Airmove2Machine.PRODUCT_ID)
                 return;
             Connected = true;
-            Context.Post(State => OnConnected?.Invoke(), null);
+            Received.Add(() => OnConnected?.Invoke());
         }   //Connect()
 
         public void Disconnect()
@@ -39,12 +48,14 @@ namespace UsbHid
             if (!Connected)
                 return;
             Connected = false;
-            Context.Post(State => OnDisConnected?.Invoke(), null);
+            Received.Add(() => OnDisConnected?.Invoke());
         }   //Disconnect()
 
         public void Dispose()
         {
-            Disconnect();
+            Connected = false;
+            Disposed = true;
+            Received.CompleteAdding();
         }   //Dispose()
 
         public void SendMessage(IMesage message)
@@ -53,7 +64,7 @@ namespace UsbHid
                 return;
             byte[] Answer = Airmove2Machine.Answer(message.MessageData);
             if (Answer != null)
-                Context.Post(State => DataReceived?.Invoke(Answer), null);
+                Received.Add(() => DataReceived?.Invoke(Answer));
         }   //SendMessage()
     }
 }
