@@ -1220,7 +1220,7 @@ namespace _11090306
             {
                 switch (BuffData[I])
                 {
-                    case (byte)0x01:
+                    case 0x01:
                         {
                             if (PreviousCharEscaped)
                             {   //add escaped character
@@ -1232,7 +1232,7 @@ namespace _11090306
                             }   //not necessary or not valid
                         }
                         break;
-                    case (byte)0x04:
+                    case 0x04:
                         {
                             if (PreviousCharEscaped)
                             {   //add escaped character
@@ -1252,7 +1252,7 @@ namespace _11090306
                             }   //ready frame.. check CRC
                         }
                         break;
-                    case (byte)0x10:
+                    case 0x10:
                         {
                             if (PreviousCharEscaped)
                             {   //add escaped character
@@ -1285,18 +1285,18 @@ namespace _11090306
             ushort Rx_crc;
             switch (RxData[1])
             {
-                case (byte)0xEF:
+                case 0xEF:
                     CurrentFirmwareVersion = BitConverter.ToUInt32(RxData, 5);
                     Flag.Response_Bootload_Received = true;
                     break;
-                case (byte)0x82:    //get bootloader version
+                case 0x82:    //get bootloader version
                     BootLoaderVersion = BitConverter.ToUInt32(RxData, 2);
                     Flag.BTL_Version_Received = true;
                     break;
-                case (byte)0x91:    //ERASED_STATNR
+                case 0x91:    //ERASED_STATNR
                     BootloadFlag.FlashErased = true;
                     break;
-                case (byte)0x92:    //PROGRAMMED_STATNR
+                case 0x92:    //PROGRAMMED_STATNR
                     {
                         if (SendProgramMessage())
                         {
@@ -1308,7 +1308,7 @@ namespace _11090306
                         }
                     }
                     break;
-                case (byte)0x93:    //VERIFIED_STATNR
+                case 0x93:    //VERIFIED_STATNR
                     {
                         Rx_crc = (ushort)(RxData[3] << 8);
                         Rx_crc |= RxData[2];
@@ -1323,7 +1323,7 @@ namespace _11090306
                     }
                     break;
 
-                case (byte)0xFF:
+                case 0xFF:
                     //on startup, this message is returned. This means that the system is reset
                     break;
 
